@@ -1,0 +1,24 @@
+// The start: does BepInEx's part (a plug-in folder with the built mod, its config folder and
+// logger, then the plug-in created) and the game's part (its content built, the ability list
+// and the ability grid woken, a few frames run). Prints the plug-in's log.
+using System;
+using System.IO;
+using BoplModKit.Stubs;
+
+namespace BoplModKit.Example
+{
+    internal static class Program
+    {
+        private static void Main()
+        {
+            string bepInEx = Path.Combine(AppContext.BaseDirectory, "BepInEx");
+            string pluginDir = Path.Combine(bepInEx, "plugins", "BoplModKit");
+            Directory.CreateDirectory(pluginDir);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "BoplModKit.dll"), Path.Combine(pluginDir, "BoplModKit.dll"), true);
+            PluginLoader.LoadAll(pluginDir, Path.Combine(bepInEx, "config"));
+
+            GameContent.WakeSteamManager(GameContent.BuildAbilityList());
+            for (int i = 0; i < 3; i++) Engine.Frame();
+        }
+    }
+}

@@ -1,0 +1,162 @@
+// Stand-in for the game's abilities: the ability components (body-carrying, instant and ray),
+// the Dash and Invisibility abilities and the shrink ray, written from the mod's calls only.
+using System.Runtime.CompilerServices;
+using BoplFixedMath;
+using UnityEngine;
+using UnityEngine.Events;
+
+/// <summary>What an ability component does when its ability is entered, left or rescaled.</summary>
+public interface IAbilityComponent
+{
+    void OnEnterAbility();
+    void ExitAbility(AbilityExitInfo exitInfo);
+    void OnScaleChanged(Fix scaleMultiplier);
+}
+
+/// <summary>How the player's body comes out of a body-carrying ability.</summary>
+public class AbilityExitInfo
+{
+    public Vec2 position;
+    public Vec2 selfImposedVelocity;
+    public Vec2 externalVelocity;
+    public Fix groundedSpeed;
+    public Fix radius;
+    public bool isFacingRight;
+    public bool isGrounded;
+    public bool isDead;
+    public StickyRoundedRectangle currentlyAttachedGround;
+    public Vec2 groundedLocalPosition;
+    public object topAttachment;
+    public object ropeAttachment;
+}
+
+/// <summary>Base of every ability object the player uses.</summary>
+public class AbilityMonoBehaviour : MonoBehaviour
+{
+    public SlimeController slimeController;
+
+    public SlimeController GetSlimeController() { return slimeController; }
+}
+
+/// <summary>
+/// An ability that carries the player's body while it runs (Dash, Rocket Hop).
+/// </summary>
+public class Ability : AbilityMonoBehaviour, IPlayerIdHolder
+{
+    public Fix Cooldown = Fix.One;
+    private PlayerInfo playerInfo;
+
+    public int GetPlayerId() { return playerInfo != null ? playerInfo.playerId : -1; }
+
+    public PlayerInfo GetPlayerInfo() { return playerInfo; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EnterAbility(PlayerInfo playerInfo)
+    {
+        this.playerInfo = playerInfo;
+        IAbilityComponent component = GetComponent<IAbilityComponent>();
+        if (component != null) component.OnEnterAbility();
+    }
+
+    /// <summary>Hands the body back to the player's slime and removes this ability object.</summary>
+    public void ExitAbility(AbilityExitInfo exitInfo)
+    {
+        SlimeController slime = GetSlimeController();
+        if (slime != null)
+        {
+            slime.gameObject.SetActive(true);
+            PlayerBody body = slime.playerPhysics.GetPlayerBody();
+            body.position = exitInfo.position;
+            body.selfImposedVelocity = exitInfo.selfImposedVelocity;
+            body.externalVelocity = exitInfo.externalVelocity;
+        }
+        Destroy(gameObject);
+    }
+}
+
+/// <summary>An ability whose effect happens at once (Invisibility and the mod's instant effects).</summary>
+public class InstantAbility : AbilityMonoBehaviour, IPlayerIdHolder
+{
+    public UnityEvent funcOnEnter = new UnityEvent();
+    public bool isInvisibilty;
+    public GameObject EffectOnEnter;
+    private Fix cooldown = Fix.One;
+    private int playerId = -1;
+
+    public int GetPlayerId() { return playerId; }
+
+    public void SetCoolDown(Fix seconds) { cooldown = seconds; }
+
+    public Fix GetCoolDown() { return cooldown; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void EnterAbility(PlayerInfo playerInfo)
+    {
+        playerId = playerInfo.playerId;
+        funcOnEnter.Invoke();
+        if (isInvisibilty)
+        {
+            Invisibility invisibility = GetComponent<Invisibility>();
+            if (invisibility != null) invisibility.MakeInvisible(playerId);
+        }
+    }
+}
+
+public class Invisibility : MonoBehaviour
+{
+    public int invisiblePlayer = -1;
+
+    public void MakeInvisible(int playerId) { invisiblePlayer = playerId; }
+}
+
+/// <summary>Launches the player along the aim and exits at its speed.</summary>
+public class Dash : MonoUpdatable, IAbilityComponent
+{
+    public Sprite anticipationSprite;
+
+    public void OnEnterAbility() { }
+    public void ExitAbility(AbilityExitInfo exitInfo) { }
+    public void OnScaleChanged(Fix scaleMultiplier) { }
+}
+
+/// <summary>
+/// The shrink ray: a beam whose hit changes the hit player's scale.
+/// </summary>
+public class ShootScaleChange : AbilityMonoBehaviour
+{
+    private ParticleSystem rayParticle;
+    private ParticleSystem rayParticleChild;
+    private ParticleSystem hitParticle;
+    public Fix scaleChange = (Fix)0.7f;
+    public int beamsShown;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        // The beam's particle systems sit on the children, in this order.
+        ParticleSystem[] systems = GetComponentsInChildren<ParticleSystem>(true);
+        rayParticle = systems[0];
+        rayParticleChild = systems[1];
+        hitParticle = systems[2];
+    }
+
+    /// <summary>Shows the beam from firepoint along direction for dist units.</summary>
+    public void spawnRayCastEffect(Vec2 firepoint, Vec2 direction, float dist, bool hit, bool reflected)
+    {
+        beamsShown++;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyScaleChange(RaycastInformation hit, Vec2 firepoint, Vec2 direction)
+    {
+        spawnRayCastEffect(firepoint, direction, (float)hit.nearDist, true, false);
+        FixTransform ft = hit.pp.fixTrans;
+        if (ft == null) return;
+        SlimeController slime = ft.GetComponent<SlimeController>();
+        AbilityMonoBehaviour ability = ft.GetComponent<AbilityMonoBehaviour>();
+        if (slime == null && ability != null) slime = ability.GetSlimeController();
+        if (slime == null) return;
+        Player p = PlayerHandler.Get().GetPlayer(slime.GetPlayerId());
+        if (p != null) p.Scale = p.Scale * scaleChange;
+    }
+}
