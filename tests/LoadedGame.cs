@@ -20,6 +20,9 @@ namespace BoplModKit.Tests
         public static readonly string PluginDir = Path.Combine(Root, "plugins", "BoplModKit");
         public static readonly string ConfigPath = Path.Combine(Root, "config", Plugin.Guid + ".cfg");
 
+        /// <summary>The game's ability list, with the mod's abilities added when SteamManager woke.</summary>
+        public static NamedSpriteList Abilities;
+
         private static bool loaded;
 
         public static void Ensure()
@@ -31,6 +34,8 @@ namespace BoplModKit.Tests
             File.Copy(typeof(Plugin).Assembly.Location, Path.Combine(PluginDir, "BoplModKit.dll"));
             File.WriteAllText(ConfigPath, "[CPU]\n\nAggression = " + SavedAggression + "\n");
             PluginLoader.LoadAll(PluginDir, Path.GetDirectoryName(ConfigPath));
+            Abilities = GameContent.BuildAbilityList();
+            GameContent.WakeSteamManager(Abilities);
         }
     }
 }
