@@ -109,13 +109,53 @@ public class Invisibility : MonoBehaviour
     public void MakeInvisible(int playerId) { invisiblePlayer = playerId; }
 }
 
-/// <summary>Launches the player along the aim and exits at its speed.</summary>
+/// <summary>Launches the player along the aim (right without aim) and exits at its speed.</summary>
 public class Dash : MonoUpdatable, IAbilityComponent
 {
     public Sprite anticipationSprite;
+    public Fix speed = (Fix)100;
+    public Fix duration = (Fix)0.15f;
+    private Ability ability;
+    private PlayerBody body;
+    private Fix timeLeft;
+    private bool dashing;
 
-    public void OnEnterAbility() { }
-    public void ExitAbility(AbilityExitInfo exitInfo) { }
+    private void Awake()
+    {
+        Updater.RegisterUpdatable(this);
+        ability = GetComponent<Ability>();
+        body = GetComponent<PlayerBody>();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnEnterAbility()
+    {
+        PlayerInfo info = ability.GetPlayerInfo();
+        GetComponent<PlayerPhysics>().SyncPhysicsTo(info);
+        Vec2 aim = PlayerHandler.Get().GetPlayer(info.playerId).AimVector();
+        Vec2 direction = Vec2.Magnitude(aim) > Constants.DEADZONE ? Vec2.Normalized(aim) : Vec2.right;
+        body.selfImposedVelocity = direction * speed;
+        body.externalVelocity = Vec2.zero;
+        timeLeft = duration;
+        dashing = true;
+    }
+
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        if (!dashing) return;
+        body.position = body.position + body.selfImposedVelocity * simDeltaTime;
+        timeLeft = timeLeft - simDeltaTime;
+        if (timeLeft > Fix.Zero) return;
+        ExitAbility(new AbilityExitInfo { position = body.position, selfImposedVelocity = body.selfImposedVelocity });
+    }
+
+    public void ExitAbility(AbilityExitInfo exitInfo)
+    {
+        if (!dashing) return;
+        dashing = false;
+        ability.ExitAbility(exitInfo);
+    }
+
     public void OnScaleChanged(Fix scaleMultiplier) { }
 }
 
@@ -128,6 +168,8 @@ public class ShootScaleChange : AbilityMonoBehaviour
     private ParticleSystem rayParticleChild;
     private ParticleSystem hitParticle;
     public Fix scaleChange = (Fix)0.7f;
+    public Fix cooldown = (Fix)2;
+    public Fix range = (Fix)40;
     public int beamsShown;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -144,6 +186,15 @@ public class ShootScaleChange : AbilityMonoBehaviour
     public void spawnRayCastEffect(Vec2 firepoint, Vec2 direction, float dist, bool hit, bool reflected)
     {
         beamsShown++;
+    }
+
+    /// <summary>Fires the beam: the first body, platform or water along it is hit.</summary>
+    public void Shoot(Vec2 firepoint, Vec2 direction)
+    {
+        SlimeController shooter = GetSlimeController();
+        RaycastInformation hit = DetPhysics.Get().Raycast(firepoint, direction, range, shooter != null ? shooter.GetComponent<FixTransform>() : null);
+        if (hit == null) spawnRayCastEffect(firepoint, direction, (float)range, false, false);
+        else ApplyScaleChange(hit, firepoint, direction);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

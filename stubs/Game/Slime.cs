@@ -78,11 +78,53 @@ public class SlimeController : MonoBehaviour, IPlayerIdHolder
         playerPhysics.radius = playerPhysics.baseRadius * scale;
     }
 
-    /// <summary>One simulation step: cooldowns run down and the body moves.</summary>
+    /// <summary>
+    /// Uses the ability in the slot when the slot is ready: the ability's object is created for
+    /// the player and entered. A body-carrying ability takes the player's place until it exits.
+    /// </summary>
+    public void UseAbility(int abilityIndex)
+    {
+        if (!isAbilityReady(abilityIndex)) return;
+        Player player = PlayerHandler.Get().GetPlayer(playerNumber);
+        PlayerInfo info = new PlayerInfo { playerId = playerNumber, playerMaterial = player != null ? player.Color : null };
+        Vec2 position = playerPhysics.GetPlayerBody().position;
+        GameObject go = Instantiate(abilities[abilityIndex].gameObject);
+        go.GetComponent<FixTransform>().position = position;
+        AbilityMonoBehaviour used = go.GetComponent<AbilityMonoBehaviour>();
+        used.slimeController = this;
+        if (used is Ability ability)
+        {
+            cooldowns[abilityIndex] = ability.Cooldown;
+            gameObject.SetActive(false);
+            ability.EnterAbility(info);
+            return;
+        }
+        if (used is InstantAbility instant)
+        {
+            cooldowns[abilityIndex] = instant.GetCoolDown();
+            instant.EnterAbility(info);
+        }
+        else if (used is ShootScaleChange ray)
+        {
+            cooldowns[abilityIndex] = ray.cooldown;
+            Vec2 aim = player != null ? player.AimVector() : Vec2.zero;
+            ray.Shoot(position, Vec2.Magnitude(aim) > Constants.DEADZONE ? Vec2.Normalized(aim) : Vec2.right);
+        }
+        Destroy(go);
+    }
+
+    /// <summary>One simulation step: cooldowns run down, held ability buttons use their slots and the body moves.</summary>
     internal void UpdateSim(Fix dt)
     {
         for (int i = 0; i < cooldowns.Length; i++)
             if (cooldowns[i] > Fix.Zero) cooldowns[i] = cooldowns[i] - dt;
+        Player player = PlayerHandler.Get().GetPlayer(playerNumber);
+        if (player != null && player.CanUseAbilities && !isAbilitylessClone)
+        {
+            for (int i = 0; i < abilities.Count && gameObject.activeSelf; i++)
+                if (player.AbilityButtonIsDown(i)) UseAbility(i);
+            if (!gameObject.activeSelf) return;
+        }
         playerPhysics.UpdateSim(dt);
     }
 }

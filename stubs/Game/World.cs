@@ -207,6 +207,44 @@ public class DetPhysics
         return n;
     }
 
+    /// <summary>
+    /// The first body, platform or the water that a ray from origin along direction meets within
+    /// maxDistance, ignoring one object; null when it meets nothing.
+    /// </summary>
+    public RaycastInformation Raycast(Vec2 origin, Vec2 direction, Fix maxDistance, FixTransform ignore)
+    {
+        Fix step = (Fix)0.05f;
+        FixTransform[] all = UnityEngine.Object.FindObjectsOfType<FixTransform>();
+        for (Fix d = Fix.Zero; d <= maxDistance; d = d + step)
+        {
+            Vec2 p = origin + direction * d;
+            if (p.y < SceneBounds.WaterHeight)
+                return new RaycastInformation { layer = LayerMask.NameToLayer("Water"), nearDist = d, nearPos = p };
+            foreach (FixTransform ft in all)
+            {
+                if (ft == null || ft == ignore || !IsSolid(ft)) continue;
+                if (Vec2.Magnitude(ClosestPoint(ft, p) - p) > step && !Inside(ft, p)) continue;
+                return new RaycastInformation { layer = ft.gameObject.layer, nearDist = d, nearPos = p, pp = new PhysicsParent { fixTrans = ft } };
+            }
+        }
+        return null;
+    }
+
+    private static bool IsSolid(FixTransform ft)
+    {
+        return ft.GetComponent<StickyRoundedRectangle>() != null || ft.GetComponent<PlayerPhysics>() != null || ft.GetComponent<BoplBody>() != null;
+    }
+
+    /// <summary>Whether p lies inside a platform's rectangle.</summary>
+    private static bool Inside(FixTransform ft, Vec2 p)
+    {
+        DPhysicsRoundedRect shape = ft.GetComponent<DPhysicsRoundedRect>();
+        if (shape == null || ft.GetComponent<StickyRoundedRectangle>() == null) return false;
+        Vec2 right = ft.right;
+        Vec2 local = Vec2.ComplexMul(new Vec2(right.x, -right.y), p - ft.position);
+        return Fix.Abs(local.x) <= shape.halfExtents.x && Fix.Abs(local.y) <= shape.halfExtents.y;
+    }
+
     /// <summary>The point of the object's shape nearest to p.</summary>
     private static Vec2 ClosestPoint(FixTransform ft, Vec2 p)
     {
