@@ -1,6 +1,7 @@
 // The start: does BepInEx's part (a plug-in folder with the built mod, its config folder and
 // logger, then the plug-in created) and the game's part (its content built, the ability list
-// and the ability grid woken, a few frames run). Prints the plug-in's log.
+// and the ability grid woken, the version label woken, a few frames run, then a level loaded).
+// Prints the plug-in's log.
 using System;
 using System.IO;
 using BoplModKit.Stubs;
@@ -18,7 +19,12 @@ namespace BoplModKit.Example
             PluginLoader.LoadAll(pluginDir, Path.Combine(bepInEx, "config"));
 
             GameContent.WakeSteamManager(GameContent.BuildAbilityList());
+            GameContent.WakeVersionLabel();
             for (int i = 0; i < 3; i++) Engine.Frame();
+
+            GameSessionHandler level = GameContent.LoadLevel(2);
+            Engine.Frame();
+            Console.WriteLine("Level 2: " + level.Level.GetComponentsInChildren<StickyRoundedRectangle>().Length + " platforms");
         }
     }
 }

@@ -115,16 +115,35 @@ public class InputUpdater : MonoBehaviour
     }
 }
 
-/// <summary>Picks the levels of a session.</summary>
+/// <summary>
+/// Picks the levels of a session from the game's rotation of LevelCount levels (level n is the
+/// scene at build index 6 + n).
+/// </summary>
 public static class GameSession
 {
+    private const int LevelCount = 8;
     private static byte currentLevel;
+    private static readonly List<int> bag = new List<int>();
+    private static readonly System.Random rng = new System.Random(3);
 
+    /// <summary>Draws a level from a bag of all levels, refilled once every level was drawn.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static int RandomBagLevel() { return currentLevel; }
+    public static int RandomBagLevel()
+    {
+        if (bag.Count == 0) for (int i = 0; i < LevelCount; i++) bag.Add(i);
+        int level = bag[rng.Next(bag.Count)];
+        bag.Remove(level);
+        currentLevel = (byte)level;
+        return level;
+    }
 
+    /// <summary>The level after the current one, wrapping round.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static int NextLevel() { return currentLevel; }
+    public static int NextLevel()
+    {
+        currentLevel = (byte)((currentLevel + 1) % LevelCount);
+        return currentLevel;
+    }
 }
 
 public enum LevelType
@@ -143,6 +162,7 @@ public class GameSessionHandler : MonoBehaviour
 
     private void Awake()
     {
+        Init();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
