@@ -18,6 +18,7 @@ namespace BoplModKit.Example
             PluginLoader.LoadAll(pluginDir, Path.Combine(bepInEx, "config"));
 
             GameContent.WakeSteamManager(GameContent.BuildAbilityList());
+            GameContent.AddAbilityGrid(4);
             for (int i = 0; i < 3; i++) Engine.Frame();
         }
     }

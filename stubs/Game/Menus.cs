@@ -45,6 +45,9 @@ public class SteamManager : MonoBehaviour
     /// <summary>Called by the host before the manager wakes.</summary>
     public void SetAbilityList(NamedSpriteList list) { abilityIconsFull = list; }
 
+    /// <summary>The full ability list, as the ability grid reads it.</summary>
+    internal NamedSpriteList FullList { get { return abilityIconsFull; } }
+
     private void Awake()
     {
         instance = this;
@@ -59,7 +62,8 @@ public class AbilityGridEntry
 }
 
 /// <summary>
-/// The ability picker: one entry per ability of the full list, in rows of `columns`.
+/// The ability picker: one entry per ability of the full list, in rows of `columns` filling the
+/// panel; its player's stick or direction keys move the selection one entry per press.
 /// </summary>
 public class AbilityGrid : MonoBehaviour
 {
@@ -71,13 +75,51 @@ public class AbilityGrid : MonoBehaviour
     private RectTransform recTrans;
     private float entrySize = 100f;
     private bool usesKeyboardAndMouse;
+    private Player linkedPlayer;
+    private bool directionHeld;
+
+    /// <summary>Links the grid to the player who picks with it.</summary>
+    public void Init(int playerId)
+    {
+        linkedPlayer = PlayerHandler.Get().GetPlayer(playerId);
+    }
 
     private void Awake()
     {
+        recTrans = GetComponent<RectTransform>();
+        List<NamedSprite> abilities = SteamManager.instance.FullList.sprites;
+        grid = new AbilityGridEntry[abilities.Count];
+        int rows = Mathf.CeilToInt(abilities.Count / (float)columns);
+        float w = recTrans.rect.width, h = recTrans.rect.height;
+        entrySize = Mathf.Sqrt(w * (h * 0.9f) / (columns * rows));
+        for (int i = 0; i < grid.Length; i++)
+        {
+            GameObject go = new GameObject(abilities[i].name, typeof(RectTransform));
+            RectTransform rt = (RectTransform)go.transform;
+            rt.SetParent(recTrans, false);
+            rt.anchoredPosition = new Vector2(126f + (i % columns) * entrySize - w / 2f, -122f - (i / columns) * entrySize + h / 2f);
+            grid[i] = new AbilityGridEntry { rectTrans = rt };
+        }
     }
 
     private void Update()
     {
+        if (linkedPlayer != null)
+        {
+            usesKeyboardAndMouse = linkedPlayer.UsesKeyboardAndMouse;
+            Vec2 v = linkedPlayer.InputVector();
+            int dx = (float)v.x > 0.5f ? 1 : (float)v.x < -0.5f ? -1 : 0;
+            int dy = (float)v.y > 0.5f ? 1 : (float)v.y < -0.5f ? -1 : 0;
+            if (!directionHeld && (dx != 0 || dy != 0))
+                SelectedIcon = Mathf.Clamp(SelectedIcon + dx - dy * columns, 0, grid.Length - 1);
+            directionHeld = dx != 0 || dy != 0;
+        }
+        foreach (AbilityGridEntry entry in grid)
+        {
+            entry.rectTrans.sizeDelta = new Vector2(entrySize, entrySize);
+            entry.rectTrans.localScale = Vector3.one;
+        }
+        if (selectionCircle != null) selectionCircle.anchoredPosition = grid[SelectedIcon].rectTrans.anchoredPosition;
     }
 }
 
