@@ -19,6 +19,7 @@ namespace BoplModKit.Example
             PluginLoader.LoadAll(pluginDir, Path.Combine(bepInEx, "config"));
 
             GameContent.WakeSteamManager(GameContent.BuildAbilityList());
+            GameContent.AddAbilityGrid(4);
             GameContent.WakeVersionLabel();
             for (int i = 0; i < 3; i++) Engine.Frame();
 
