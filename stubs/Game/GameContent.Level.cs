@@ -20,8 +20,6 @@ namespace BoplModKit.Stubs
         /// </summary>
         public static GameSessionHandler LoadLevel(int level)
         {
-            // The game's managers live across scenes.
-            if (SteamManager.instance != null) Object.DontDestroyOnLoad(SteamManager.instance);
             Engine.LoadScene(FirstLevelBuildIndex + level, "Ledges " + level);
             GameObject root = new GameObject("Level");
             LevelPlatform("Ground", 0f, -4f, 8f, 1f, 0f, PlatformType.grass, root).AddComponent<ResizablePlatform>();

@@ -41,6 +41,8 @@ namespace BoplModKit.Stubs
         public static SteamManager WakeSteamManager(NamedSpriteList list)
         {
             GameObject go = new GameObject("SteamManager");
+            // The game's managers live across scenes.
+            Object.DontDestroyOnLoad(go);
             go.SetActive(false);
             SteamManager manager = go.AddComponent<SteamManager>();
             manager.SetAbilityList(list);
