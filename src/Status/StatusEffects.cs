@@ -6,9 +6,10 @@ using HarmonyLib;
 namespace BoplModKit.Status
 {
     /// <summary>
-    /// Timed per-player status effects (freeze, super speed, hover). Stored in our own
-    /// tables keyed by Player.Id; mods decide the effects via Player's public members
-    /// (canMove, playerGravity, PlayerMovement etc), we tick the timers.
+    /// Timed per-player status effects (shield, freeze, speed, hover, goo, bat swing). Stored in
+    /// our own tables keyed by Player.Id; we tick the timers, and patches read them to decide the
+    /// effects, among them Player's input members (FrozenInputPatches) and PlayerPhysics' run
+    /// speed, acceleration, gravity and jump strength (StatusMovementPatches).
     /// </summary>
     internal static class StatusEffects
     {

@@ -1,5 +1,5 @@
 // Stand-in for the game's abilities: the ability components (body-carrying, instant and ray),
-// the Dash and Invisibility abilities and the shrink ray, written from the mod's calls only.
+// the Dash, Invisibility and Teleport abilities and the shrink ray, written from the mod's calls only.
 using System.Runtime.CompilerServices;
 using BoplFixedMath;
 using UnityEngine;
@@ -69,6 +69,7 @@ public class Ability : AbilityMonoBehaviour, IPlayerIdHolder
             body.position = exitInfo.position;
             body.selfImposedVelocity = exitInfo.selfImposedVelocity;
             body.externalVelocity = exitInfo.externalVelocity;
+            if (!exitInfo.isGrounded) slime.playerPhysics.UnGround(true, false);
         }
         Destroy(gameObject);
     }
@@ -155,6 +156,24 @@ public class Dash : MonoUpdatable, IAbilityComponent
         dashing = false;
         ability.ExitAbility(exitInfo);
     }
+
+    public void OnScaleChanged(Fix scaleMultiplier) { }
+}
+
+/// <summary>Moves the player a fixed distance along the aim (up without aim) and exits there at once.</summary>
+public class Teleport : MonoBehaviour, IAbilityComponent
+{
+    public Fix distance = (Fix)6;
+
+    public void OnEnterAbility()
+    {
+        Player player = PlayerHandler.Get().GetPlayer(GetComponent<Ability>().GetPlayerId());
+        Vec2 aim = player.AimVector();
+        Vec2 direction = Vec2.Magnitude(aim) > Constants.DEADZONE ? Vec2.Normalized(aim) : Vec2.up;
+        ExitAbility(new AbilityExitInfo { position = player.Position + direction * distance });
+    }
+
+    public void ExitAbility(AbilityExitInfo exitInfo) { GetComponent<Ability>().ExitAbility(exitInfo); }
 
     public void OnScaleChanged(Fix scaleMultiplier) { }
 }

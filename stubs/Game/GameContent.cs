@@ -32,7 +32,7 @@ namespace BoplModKit.Stubs
             list.sprites.Add(new NamedSprite("Dash", Icon(2), DashPrefab(), false));
             list.sprites.Add(new NamedSprite("Invisibility", Icon(3), InvisibilityPrefab(), false));
             list.sprites.Add(new NamedSprite("Shrink ray", Icon(4), ShrinkRayPrefab(), true));
-            list.sprites.Add(new NamedSprite("Teleport", Icon(5), BodyAbilityPrefab("Teleport"), false));
+            list.sprites.Add(new NamedSprite("Teleport", Icon(5), TeleportPrefab(), false));
             list.sprites.Add(new NamedSprite("Rock", Icon(6), BodyAbilityPrefab("Rock"), false));
             return list;
         }

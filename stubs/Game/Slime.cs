@@ -165,7 +165,8 @@ public class PlayerPhysics : MonoBehaviour
         if (p != null) GetPlayerBody().position = p.Position;
     }
 
-    internal void UpdateSim(Fix dt)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateSim(Fix dt)
     {
         PlayerBody body = GetPlayerBody();
         Player player = PlayerHandler.Get().GetPlayer(GetComponent<SlimeController>().GetPlayerId());
