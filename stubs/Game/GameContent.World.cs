@@ -64,6 +64,7 @@ namespace BoplModKit.Stubs
         public static void RemovePlayer(Player player)
         {
             PlayerHandler.Get().PlayerList().Remove(player);
+            if (player.slime != null) Object.DestroyImmediate(player.slime.gameObject);
             foreach (SlimeController s in Object.FindObjectsOfType<SlimeController>())
                 if (s.GetPlayerId() == player.Id) Object.DestroyImmediate(s.gameObject);
         }
