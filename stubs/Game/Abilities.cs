@@ -197,10 +197,20 @@ public class ShootScaleChange : AbilityMonoBehaviour
         else ApplyScaleChange(hit, firepoint, direction);
     }
 
+    /// <summary>
+    /// A water hit mirrors the beam back up off the surface; any other hit changes the hit
+    /// player's scale.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyScaleChange(RaycastInformation hit, Vec2 firepoint, Vec2 direction)
     {
-        spawnRayCastEffect(firepoint, direction, (float)hit.nearDist, true, false);
+        bool water = hit.layer == LayerMask.NameToLayer("Water");
+        spawnRayCastEffect(firepoint, direction, (float)hit.nearDist, true, water);
+        if (water)
+        {
+            Shoot(new Vec2(hit.nearPos.x, SceneBounds.WaterHeight), new Vec2(direction.x, -direction.y));
+            return;
+        }
         FixTransform ft = hit.pp.fixTrans;
         if (ft == null) return;
         SlimeController slime = ft.GetComponent<SlimeController>();
