@@ -1,6 +1,7 @@
 // The start: does BepInEx's part (a plug-in folder with the built mod, its config folder and
 // logger, then the plug-in created) and the game's part (its content built, the ability list
-// and the ability grid woken, a few frames run). Prints the plug-in's log.
+// and the ability grid woken, a few frames run, then a local match started from the character
+// select screen). Prints the plug-in's log.
 using System;
 using System.IO;
 using BoplModKit.Stubs;
@@ -17,8 +18,19 @@ namespace BoplModKit.Example
             File.Copy(Path.Combine(AppContext.BaseDirectory, "BoplModKit.dll"), Path.Combine(pluginDir, "BoplModKit.dll"), true);
             PluginLoader.LoadAll(pluginDir, Path.Combine(bepInEx, "config"));
 
-            GameContent.WakeSteamManager(GameContent.BuildAbilityList());
+            NamedSpriteList abilities = GameContent.BuildAbilityList();
+            GameContent.WakeSteamManager(abilities);
             for (int i = 0; i < 3; i++) Engine.Frame();
+
+            // One player on the character select screen starts a local match; the CPU opponents
+            // that the config's [CPU] Count asks for join it.
+            GameContent.AddPlayer(1, 0, Vec2.zero, abilities, "Dash");
+            CharacterSelectHandler select = GameContent.OpenCharacterSelect();
+            Engine.Frame();
+            CharacterSelectHandler.startButtonAvailable = true;
+            GameContent.StartLocalMatch(select);
+            for (int i = 0; i < 3; i++) Engine.Frame();
+            Console.WriteLine("Players in the match: " + PlayerHandler.Get().PlayerList().Count);
         }
     }
 }

@@ -81,20 +81,33 @@ public class AbilityGrid : MonoBehaviour
     }
 }
 
-/// <summary>The character select screen, which starts a local match.</summary>
+/// <summary>
+/// The character select screen. Its start request starts a local match when everyone is ready
+/// (startButtonAvailable); the match itself then begins (see GameContent.StartLocalMatch).
+/// </summary>
 public class CharacterSelectHandler : MonoBehaviour
 {
     public static bool startButtonAvailable;
     private PlayerColors playerColors;
 
+    /// <summary>True once a start request went through.</summary>
+    internal bool MatchStarting { get; private set; }
+
+    internal void SetPlayerColors(PlayerColors colors) { playerColors = colors; }
+
+    /// <summary>The start button: asks to start the match.</summary>
+    internal void PressStart() { TryStartGame_inner(); }
+
     private void Start()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void TryStartGame_inner()
     {
         if (!startButtonAvailable) return;
         startButtonAvailable = false;
+        MatchStarting = true;
     }
 }
 
@@ -103,15 +116,22 @@ public class InputUpdater : MonoBehaviour
 {
     private Player linkedPlayer;
     private bool hasBeenInited;
+    private PlayerDevice device;
 
+    /// <summary>Links the player with this id and the device it joined with.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Init(int playerId)
     {
         linkedPlayer = PlayerHandler.Get().GetPlayer(playerId);
+        device = linkedPlayer != null ? linkedPlayer.inputDevice : null;
         hasBeenInited = true;
     }
 
     private void Update()
     {
+        if (!hasBeenInited || linkedPlayer == null || device == null) return;
+        linkedPlayer.ForceSetInputProfile(false, false, device.jump, device.abilities[0], device.abilities[1], device.abilities[2],
+            Player.InputProfile.JoyStickAngleByteFromVector(device.stick), false, false, false, false);
     }
 }
 

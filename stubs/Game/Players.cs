@@ -24,7 +24,8 @@ public class Player
     public List<Sprite> AbilityIcons = new List<Sprite>(3);
     public bool UsesKeyboardAndMouse;
     public bool CanUseAbilities = true;
-    public object inputDevice;
+    /// <summary>The controller this player joined with; null for none.</summary>
+    public PlayerDevice inputDevice;
     public object CustomKeyBinding;
     public bool IsAlive = true;
     /// <summary>The slime this player controls in the level; null outside a match.</summary>
@@ -128,6 +129,14 @@ public class Player
             return new Vec2((Fix)Math.Cos(a), (Fix)Math.Sin(a));
         }
     }
+}
+
+/// <summary>A player's controller as the game reads it: stick direction, jump and the three ability buttons.</summary>
+public class PlayerDevice
+{
+    public Vec2 stick;
+    public bool jump;
+    public bool[] abilities = new bool[3];
 }
 
 /// <summary>The match's player list.</summary>
