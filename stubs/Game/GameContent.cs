@@ -96,6 +96,13 @@ namespace BoplModKit.Stubs
             return go;
         }
 
+        private static GameObject TeleportPrefab()
+        {
+            GameObject go = BodyAbilityPrefab("Teleport");
+            go.AddComponent<Teleport>();
+            return go;
+        }
+
         private static GameObject BodyAbilityPrefab(string name)
         {
             GameObject go = NewPrefab(name);
