@@ -1,5 +1,5 @@
-// Stand-in game content: players with their slimes, and platforms, built in code. Not part of
-// the game's API.
+// Stand-in game content: players with their slimes, platforms and projectiles, built in code.
+// Not part of the game's API.
 using System.Collections.Generic;
 using BoplFixedMath;
 using UnityEngine;
@@ -67,6 +67,16 @@ namespace BoplModKit.Stubs
             if (player.slime != null) Object.DestroyImmediate(player.slime.gameObject);
             foreach (SlimeController s in Object.FindObjectsOfType<SlimeController>())
                 if (s.GetPlayerId() == player.Id) Object.DestroyImmediate(s.gameObject);
+        }
+
+        /// <summary>A projectile on the Projectile layer at position, flying at velocity, owned by no one.</summary>
+        public static Projectile AddProjectile(Vec2 position, Vec2 velocity)
+        {
+            GameObject go = new GameObject("Projectile");
+            go.layer = LayerMask.NameToLayer("Projectile");
+            go.AddComponent<FixTransform>().position = position;
+            go.AddComponent<BoplBody>().velocity = velocity;
+            return go.AddComponent<Projectile>();
         }
 
         /// <summary>A platform: a rounded rectangle centred at position.</summary>
