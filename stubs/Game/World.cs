@@ -127,13 +127,10 @@ public class StickyRoundedRectangle : MonoBehaviour
     /// <summary>The nearest point on the platform's rounded outline.</summary>
     public Vec2 GetClosestPoint(Vec2 point)
     {
-        FixTransform ft = GetComponent<FixTransform>();
         DPhysicsRoundedRect shape = GetComponent<DPhysicsRoundedRect>();
-        Vec2 right = ft.right;
-        // Into the platform's local frame: rotate by the conjugate of right.
-        Vec2 local = Vec2.ComplexMul(new Vec2(right.x, -right.y), point - ft.position);
-        Vec2 inner = new Vec2(shape.halfExtents.x - shape.radius, shape.halfExtents.y - shape.radius);
-        Vec2 core = new Vec2(Clamp(local.x, -inner.x, inner.x), Clamp(local.y, -inner.y, inner.y));
+        Vec2 local = ToLocal(point);
+        Vec2 inner = Inner(shape);
+        Vec2 core = Core(local, inner);
         Vec2 off = local - core;
         Fix m = Vec2.Magnitude(off);
         Vec2 outline;
@@ -146,19 +143,42 @@ public class StickyRoundedRectangle : MonoBehaviour
                 ? new Vec2(local.x >= Fix.Zero ? shape.halfExtents.x : -shape.halfExtents.x, local.y)
                 : new Vec2(local.x, local.y >= Fix.Zero ? shape.halfExtents.y : -shape.halfExtents.y);
         }
-        return ft.position + Vec2.ComplexMul(right, outline);
+        FixTransform ft = GetComponent<FixTransform>();
+        return ft.position + Vec2.ComplexMul(ft.right, outline);
     }
 
     /// <summary>The outward surface normal at the outline point nearest to the given point.</summary>
     public Vec2 currentNormal(Vec2 point)
     {
-        FixTransform ft = GetComponent<FixTransform>();
+        Vec2 local = ToLocal(GetClosestPoint(point));
+        return Vec2.ComplexMul(GetComponent<FixTransform>().right, Vec2.NormalizedSafe(local - Core(local, Inner(GetComponent<DPhysicsRoundedRect>()))));
+    }
+
+    /// <summary>Whether p lies inside the platform's rectangle.</summary>
+    internal bool Contains(Vec2 p)
+    {
         DPhysicsRoundedRect shape = GetComponent<DPhysicsRoundedRect>();
+        Vec2 local = ToLocal(p);
+        return shape != null && Fix.Abs(local.x) <= shape.halfExtents.x && Fix.Abs(local.y) <= shape.halfExtents.y;
+    }
+
+    /// <summary>Into the platform's local frame: rotate by the conjugate of right.</summary>
+    private Vec2 ToLocal(Vec2 point)
+    {
+        FixTransform ft = GetComponent<FixTransform>();
         Vec2 right = ft.right;
-        Vec2 local = Vec2.ComplexMul(new Vec2(right.x, -right.y), GetClosestPoint(point) - ft.position);
-        Vec2 inner = new Vec2(shape.halfExtents.x - shape.radius, shape.halfExtents.y - shape.radius);
-        Vec2 core = new Vec2(Clamp(local.x, -inner.x, inner.x), Clamp(local.y, -inner.y, inner.y));
-        return Vec2.ComplexMul(right, Vec2.NormalizedSafe(local - core));
+        return Vec2.ComplexMul(new Vec2(right.x, -right.y), point - ft.position);
+    }
+
+    /// <summary>Half extents of the rectangle whose corners are the rounding circles' centres.</summary>
+    private static Vec2 Inner(DPhysicsRoundedRect shape)
+    {
+        return new Vec2(shape.halfExtents.x - shape.radius, shape.halfExtents.y - shape.radius);
+    }
+
+    private static Vec2 Core(Vec2 local, Vec2 inner)
+    {
+        return new Vec2(Clamp(local.x, -inner.x, inner.x), Clamp(local.y, -inner.y, inner.y));
     }
 
     private static Fix Clamp(Fix v, Fix min, Fix max) { return v < min ? min : v > max ? max : v; }
@@ -223,7 +243,9 @@ public class DetPhysics
             foreach (FixTransform ft in all)
             {
                 if (ft == null || ft == ignore || !IsSolid(ft)) continue;
-                if (Vec2.Magnitude(ClosestPoint(ft, p) - p) > step && !Inside(ft, p)) continue;
+                StickyRoundedRectangle platform = ft.GetComponent<StickyRoundedRectangle>();
+                bool inside = platform != null && platform.Contains(p);
+                if (Vec2.Magnitude(ClosestPoint(ft, p) - p) > step && !inside) continue;
                 return new RaycastInformation { layer = ft.gameObject.layer, nearDist = d, nearPos = p, pp = new PhysicsParent { fixTrans = ft } };
             }
         }
@@ -233,16 +255,6 @@ public class DetPhysics
     private static bool IsSolid(FixTransform ft)
     {
         return ft.GetComponent<StickyRoundedRectangle>() != null || ft.GetComponent<PlayerPhysics>() != null || ft.GetComponent<BoplBody>() != null;
-    }
-
-    /// <summary>Whether p lies inside a platform's rectangle.</summary>
-    private static bool Inside(FixTransform ft, Vec2 p)
-    {
-        DPhysicsRoundedRect shape = ft.GetComponent<DPhysicsRoundedRect>();
-        if (shape == null || ft.GetComponent<StickyRoundedRectangle>() == null) return false;
-        Vec2 right = ft.right;
-        Vec2 local = Vec2.ComplexMul(new Vec2(right.x, -right.y), p - ft.position);
-        return Fix.Abs(local.x) <= shape.halfExtents.x && Fix.Abs(local.y) <= shape.halfExtents.y;
     }
 
     /// <summary>The point of the object's shape nearest to p.</summary>
