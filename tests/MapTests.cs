@@ -148,8 +148,8 @@ namespace BoplModKit.Tests
                 Assert.Contains("\"enabled\": false", json);
                 WriteMap("level_02_Ledges_2.json", json.Replace("\"enabled\": false", "\"enabled\": true"));
                 level = Load();
-                // Every copy is made from the (resizable) ground and takes the dumped place and shape.
-                Assert.Equal(Stock.Select(s => s.Replace(s.Split(' ')[0], "Ground (custom)")), Layout(level));
+                // Every copy is made from its own original and takes the dumped place and shape.
+                Assert.Equal(Stock.Select(s => s.Insert(s.IndexOf(' '), " (custom)")), Layout(level));
                 Assert.Equal("-6,-2 6,-2 -7,5 6,5", Spawns(level));
             }
             finally

@@ -98,6 +98,7 @@ namespace BoplModKit.Tests
                 Near((float)aim.x * 75f, v.x, 1.1f);
                 Near((float)aim.y * 75f, v.y, 0.1f);
                 Near((float)aim.y * 55f, m.y, 3f);
+                Assert.True(p.slime.isFacingRight);
 
                 Steps(60);
                 Assert.True(StatusEffects.Has(p.Id, Effect.Hover));

@@ -321,7 +321,8 @@ namespace BoplModKit.Tests
         {
             LoadedGame.Ensure();
             Player target = Add(2, 5f, 0f, "Dash");
-            Player shooter = Add(1, 0f, 0f, "Splitter");
+            Player shooter = Add(1, 0f, 0f, "Splitter", "Splitter");
+            Projectile item = null;
             try
             {
                 Use(shooter, 1f, 0f, 0);
@@ -339,9 +340,20 @@ namespace BoplModKit.Tests
                     Near((float)fan[i].x, (float)fan[i].y, Vec2.NormalizedSafe(v));
                 }
                 Assert.Equal((Fix)0.5f, target.Scale);
+
+                // A beam that hits an item the player holds splits the player where it stands.
+                item = GameContent.AddProjectile(new Vec2((Fix)2.5f, Fix.Zero), Vec2.zero);
+                item.GetComponent<BoplBody>().held = true;
+                item.gameObject.AddComponent<AbilityMonoBehaviour>().slimeController = target.slime;
+                Use(shooter, 1f, 0f, 1);
+                SlimeController[] more = Clones(target).Skip(3).ToArray();
+                Assert.NotEmpty(more);
+                foreach (SlimeController c in more)
+                    Near((float)target.Position.x, (float)target.Position.y, c.GetComponent<FixTransform>().position);
             }
             finally
             {
+                if (item != null) Object.DestroyImmediate(item.gameObject);
                 End(target, shooter);
             }
         }

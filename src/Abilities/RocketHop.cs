@@ -120,7 +120,7 @@ namespace BoplModKit.Abilities
             // give 75×0.5×0.5=18.75.
             if (glued) space *= (Fix)Plugin.GlueDashMultiplier.Value;
             exitInfo.groundedSpeed = Fix.Zero;
-            exitInfo.isFacingRight = Vec2.Dot(dir, Vec2.right) <= 0;
+            exitInfo.isFacingRight = Vec2.Dot(dir, Vec2.right) >= 0;
             exitInfo.selfImposedVelocity = dir * launchSpeed * space;
             exitInfo.externalVelocity = dir * launchMomentum * space;
             exitInfo.isGrounded = false;

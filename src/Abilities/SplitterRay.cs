@@ -54,8 +54,8 @@ namespace BoplModKit.Abilities
             PlayerCollision collision = slime.GetActivePlayerCollision() ?? slime.GetPlayerCollision();
             if (owner == null || collision == null) return false;
 
-            // Clones spawn where the hit object is, which can be an ability rather than the slime.
-            Vec2 hitPos = hit.pp.fixTrans.position;
+            // Clones spawn where the hit player is, also when the beam hit one of its abilities.
+            Vec2 hitPos = owner.Position;
             // Clamped to 1..5 so that PopDirections[i] stays in range.
             int count = UnityEngine.Mathf.Clamp(Plugin.SplitterClones.Value, 1, PopDirections.Length);
             int spawned = 0;

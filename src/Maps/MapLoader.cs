@@ -227,7 +227,7 @@ namespace BoplModKit.Maps
                 // Radians are turned back into degrees so a dump can be edited and loaded without
                 // conversion.
                 p.rotation = (float)ft.serializedRotation * Rad2Deg;
-                p.copyFrom = 0;
+                p.copyFrom = Array.IndexOf(grounds, g);
                 m.platforms.Add(p);
             }
 

@@ -69,6 +69,7 @@ public class Ability : AbilityMonoBehaviour, IPlayerIdHolder
             body.position = exitInfo.position;
             body.selfImposedVelocity = exitInfo.selfImposedVelocity;
             body.externalVelocity = exitInfo.externalVelocity;
+            slime.isFacingRight = exitInfo.isFacingRight;
             if (!exitInfo.isGrounded) slime.playerPhysics.UnGround(true, false);
         }
         Destroy(gameObject);

@@ -18,6 +18,8 @@ public class SlimeController : MonoBehaviour, IPlayerIdHolder
     public AbilityReadyIndicator[] AbilityReadyIndicators = new AbilityReadyIndicator[0];
     public bool isAbilitylessClone;
     public SpriteRenderer playerSprite;
+    /// <summary>Which way the slime faces, as the last ability it came out of left it.</summary>
+    public bool isFacingRight = true;
     /// <summary>Seconds until each slot can be used again.</summary>
     public Fix[] cooldowns = new Fix[3];
 
