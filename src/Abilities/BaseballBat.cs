@@ -118,7 +118,7 @@ namespace BoplModKit.Abilities
         private static bool HitObjects(Player owner, Vec2 center, Vec2 aimDir, bool hasAim, Fix reach, Fix power)
         {
             bool hit = false;
-            int hitCount = DetPhysics.Get().CircleCastAll(center, reach, ShortShield.BounceMaskPublic(), ref hits);
+            int hitCount = DetPhysics.Get().CircleCastAll(center, reach, ShortShield.BounceMask(), ref hits);
             for (int i = 0; i < hitCount && i < hits.Length; i++)
             {
                 FixTransform fixTrans = hits[i].fixTrans;

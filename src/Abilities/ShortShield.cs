@@ -23,9 +23,8 @@ namespace BoplModKit.Abilities
             return (Fix)Plugin.ShieldRadius.Value * p.Scale;
         }
 
-        internal static int BounceMaskPublic() { return BounceMask(); }
         private static int bounceMask = -1;
-        private static int BounceMask()
+        internal static int BounceMask()
         {
             if (bounceMask >= 0) return bounceMask;
             // Starts from every layer and clears each named one; names not defined in the project
