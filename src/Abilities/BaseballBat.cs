@@ -70,11 +70,10 @@ namespace BoplModKit.Abilities
         private static bool HitPlayers(Player owner, Vec2 center, Vec2 aimDir, bool hasAim, Fix reach, Fix power, Fix lift)
         {
             bool hit = false;
-            var slimes = Slimes;
-            slimes.Clear();
-            slimes.AddRange(Object.FindObjectsOfType<SlimeController>());
+            Slimes.Clear();
+            Slimes.AddRange(Object.FindObjectsOfType<SlimeController>());
 
-            foreach (SlimeController slime in slimes)
+            foreach (SlimeController slime in Slimes)
             {
                 if (slime == null || slime.IsDestroyed || !slime.gameObject.activeInHierarchy) continue;
                 int id = slime.GetPlayerId();

@@ -46,7 +46,7 @@ namespace BoplModKit.Cpu
             if (!me.IsAlive || GameSessionHandler.GameIsPaused || !Plugin.CpuFights.Value)
             {
                 me.ForceSetInputProfile(false, false, false, false, false, false,
-                    (byte)0, false, false, false, false);
+                    0, false, false, false, false);
                 return;
             }
 

@@ -75,7 +75,7 @@ namespace BoplModKit.Maps
 
             Plugin.Log.LogInfo(string.Format("Loading custom map '{0}' over level {1} ({2}).",
                 map.name, levelIndex, scene.name));
-            for (int i = 0; i < grounds.Length; i++) MapLoader.LogRenderInfo("original", grounds[i].gameObject);
+            for (int i = 0; i < grounds.Length; i++) LogRenderInfo("original", grounds[i].gameObject);
 
             int spawned = 0;
             foreach (PlatformDef p in map.platforms)
@@ -137,8 +137,8 @@ namespace BoplModKit.Maps
             Traverse ftTr = Traverse.Create(ft);
             ftTr.Field("_position").SetValue(center);
             ftTr.Field("_rotation").SetValue(angle);
-            @ft.position = center;
-            @ft.rotation = angle;
+            ft.position = center;
+            ft.rotation = angle;
 
             // Zero, negative or missing sizes become 0.05.
             Fix halfHeight = (Fix)Mathf.Max(0.05f, p.halfHeight);
@@ -213,9 +213,8 @@ namespace BoplModKit.Maps
 
             foreach (StickyRoundedRectangle g in grounds)
             {
-                Component c = g;
-                FixTransform ft = c.GetComponent<FixTransform>();
-                DPhysicsRoundedRect ext = c.GetComponent<DPhysicsRoundedRect>();
+                FixTransform ft = g.GetComponent<FixTransform>();
+                DPhysicsRoundedRect ext = g.GetComponent<DPhysicsRoundedRect>();
                 if (ft == null || ext == null) continue;
                 Vec2 d = ext.CalcExtents();
                 PlatformDef p = new PlatformDef();
