@@ -272,14 +272,14 @@ namespace BoplModKit.Abilities
             SpriteRenderer sr = go.AddComponent<SpriteRenderer>();
             sr.sprite = splat;
             sr.color = new Color(0.45f, 0.9f, 0.2f, 0.95f);
-            SpriteRenderer aren = anchor.GetComponent<SpriteRenderer>();
-            if (aren != null)
+            SpriteRenderer anchorRenderer = anchor.GetComponent<SpriteRenderer>();
+            if (anchorRenderer != null)
             {
-                go.layer = aren.gameObject.layer;
-                sr.sortingLayerID = aren.sortingLayerID;
+                go.layer = anchorRenderer.gameObject.layer;
+                sr.sortingLayerID = anchorRenderer.sortingLayerID;
                 // It uses the anchor's sorting layer and an order two above it, so it always draws
                 // on top of the surface it sticks to.
-                sr.sortingOrder = aren.sortingOrder + 2;
+                sr.sortingOrder = anchorRenderer.sortingOrder + 2;
             }
             return go;
         }

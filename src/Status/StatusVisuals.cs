@@ -210,10 +210,10 @@ namespace BoplModKit.Status
             const int w = 128, h = 32;
             Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
             tex.filterMode = FilterMode.Bilinear;
-            Color steel = new Color(0.86f, 0.62f, 0.33f);       // barrel mid
-            Color shade = new Color(0.6f, 0.38f, 0.17f);        // barrel low light
-            Color dark  = new Color(0.15f, 0.15f, 0.2f);        // grip
-            Color gold  = new Color(0.25f, 0.13f, 0.05f);       // rim
+            Color barrel = new Color(0.86f, 0.62f, 0.33f);      // barrel mid
+            Color barrelShade = new Color(0.6f, 0.38f, 0.17f);  // barrel low light
+            Color grip = new Color(0.15f, 0.15f, 0.2f);         // grip
+            Color rim = new Color(0.25f, 0.13f, 0.05f);         // rim
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
                 {
@@ -231,14 +231,14 @@ namespace BoplModKit.Status
                     if (d < 0f) { tex.SetPixel(x, y, Color.clear); continue; }
 
                     Color col;
-                    if (t < 0.3f) col = dark;                   // hilt
+                    if (t < 0.3f) col = grip;                   // hilt
                     else
                     {
                         float light = dy / Mathf.Max(0.01f, hw);    // 0 middle .. 1 edge
-                        col = Color.Lerp(steel, shade, light);
+                        col = Color.Lerp(barrel, barrelShade, light);
                     }
                     // Pixels within 0.07 of the outline take the rim colour.
-                    if (d < 0.07f) col = gold;                  // rim
+                    if (d < 0.07f) col = rim;                   // rim
                     col.a = Mathf.Clamp01(d * 40f);             // soft edge
                     tex.SetPixel(x, y, col);
                 }
@@ -531,7 +531,7 @@ namespace BoplModKit.Status
             }
             tex.Apply();
             // At 128 px per unit the flame is half a unit wide and one unit tall before scaling.
-            return Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), TexSize / 2f);
+            return Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), h);
         }
     }
 }
