@@ -74,7 +74,7 @@ namespace BoplModKit.Abilities
         }
     }
 
-    // Replicating behaviour: intercept the clone's beam hit.
+    // Disarm behaviour: intercept the clone's beam hit.
     [HarmonyPatch(typeof(ShootScaleChange), nameof(ShootScaleChange.ApplyScaleChange))]
     internal static class ShootScaleChange_ApplyScaleChange_Disarm
     {

@@ -18,7 +18,7 @@ namespace BoplModKit.Online
         /// Computed once on first use and cached; config or map edits made afterwards leave the tag
         /// unchanged until restart.
         /// </summary>
-        public static string Tag => tag ?? (tag = "Bobl Mods 0.2.0 #" + Fingerprint());
+        public static string Tag => tag ?? (tag = Plugin.Name + " " + Plugin.Version + " #" + Fingerprint());
 
         public static string Fingerprint()
         {
@@ -27,7 +27,7 @@ namespace BoplModKit.Online
             // regardless of the enumeration order of the config dictionary.
             StringBuilder text = new StringBuilder();
             // The mod version is hashed too, so a version change alters the tag.
-            text.Append("0.2.0").Append(';');
+            text.Append(Plugin.Version).Append(';');
             foreach (var kv in Plugin.Instance.Config
                 .OrderBy(k => k.Key.Section)
                 .ThenBy(k => k.Key.Key))
