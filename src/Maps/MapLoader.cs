@@ -38,7 +38,7 @@ namespace BoplModKit.Maps
         /// <summary>
         /// Degrees per radian.
         /// </summary>
-        private const float Rad2Deg = 57.29578f;
+        private const float Rad2Deg = Mathf.Rad2Deg;
         private static bool warnedFixedSize = false;
 
         private static string MapsDir
